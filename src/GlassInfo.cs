@@ -111,6 +111,17 @@ namespace RealWindows
 			"trim"
 		};
 
+		private static readonly string[] LampNames = new string[]
+		{
+			"lamp",
+			"lens",
+			"spotlight",
+			"floodlight",
+			"headlight",
+			"beacon",
+			"strobe"
+		};
+
 		private static readonly string[] LightProps = new string[]
 		{
 			"_Emissive",
@@ -162,6 +173,22 @@ namespace RealWindows
 				}
 			}
 			return true;
+		}
+
+		/// <summary>
+		/// Name contains a lamp word, ignoring case: a lamp's lens is see-through in its texture
+		/// but never a window.
+		/// </summary>
+		public static bool NamedAsLamp(string name)
+		{
+			for (int i = 0; i < LampNames.Length; i++)
+			{
+				if (name.IndexOf(LampNames[i], StringComparison.OrdinalIgnoreCase) >= 0)
+				{
+					return true;
+				}
+			}
+			return false;
 		}
 
 		private static GlassInfo Detect(Material m)

@@ -730,11 +730,4 @@ namespace RealWindows
                    || IsDepthMask(m);
         }
     }
-
-    public class PortalGroup
-    {
-        public RigidMap map;
-        public Vessel vessel;
-        public readonly List<PartPortal> members = new List<PartPortal>();
-    }
 }

@@ -8,7 +8,7 @@ using UnityEngine;
 // them - so a missing or broken file still produces a working mod.
 namespace RealWindows
 {
-    public static class RWSettings
+    public static partial class RWSettings
     {
         // ---- general ----
         public static bool enabled = true;
@@ -239,6 +239,7 @@ namespace RealWindows
                 B(n, "renderNeighbours",       ref renderNeighbours);
                 B(n, "showInteriorWhenInside", ref showInteriorWhenInside);
                 B(n, "ivaView",                ref ivaView);
+                B(n, "centrifugeDeployTwist",  ref centrifugeDeployTwist);
                 B(n, "insideRedraw",           ref insideRedraw);
                 S(n, "insideCompositeEvent",   ref insideCompositeEvent);
                 B(n, "hideDepthMasks",         ref hideDepthMasks);

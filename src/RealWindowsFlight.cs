@@ -63,7 +63,7 @@ namespace RealWindows
 			CentrifugeTwist.Hook();
 			switchedOn = RWSettings.startEnabled;
 			RWLog.Info("v{0} active in flight ({1}, toggle key {2})",
-				"1.0.1.0", switchedOn ? "on" : "off", RWSettings.toggleKey);
+				AssemblyInfo.Version, switchedOn ? "on" : "off", RWSettings.toggleKey);
 		}
 
 		public void OnDestroy()
@@ -205,6 +205,7 @@ namespace RealWindows
 			{
 				switchedOn = !switchedOn;
 				if (!switchedOn) SwitchOff();
+				else pipeline.suspended = false;
 				ScreenMessages.PostScreenMessage("Real Windows " + (switchedOn ? "on" : "off"), 2f, ScreenMessageStyle.UPPER_CENTER);
 				RWLog.Info("switched {0}", switchedOn ? "on" : "off");
 			}
