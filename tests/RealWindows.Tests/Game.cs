@@ -18,6 +18,7 @@ namespace RealWindows.Tests
 	{
 		public static readonly string Root;
 		public static readonly Dictionary<string, object> Loaded;
+		public static readonly string[] LoadLog;
 		public static readonly List<string> Log = new List<string>();
 		static readonly Dictionary<string, object> defaults;
 
@@ -50,6 +51,7 @@ namespace RealWindows.Tests
 			KSPUtil.ApplicationRootPath = Root;
 			RWSettings.Load();
 			Loaded = Snapshot();
+			LoadLog = Log.ToArray();
 			ResetSettings();
 		}
 
