@@ -61,16 +61,6 @@ namespace UnityEngine.Rendering
 		void Global(string property, object value) { Add(new Command { kind = "SetGlobal", property = property, value = value }); }
 		static string Prop(int id) { return "#" + id; }
 
-		public int drawCount
-		{
-			get
-			{
-				int n = 0;
-				foreach (Command c in commands) if (c.kind.StartsWith("Draw")) n++;
-				return n;
-			}
-		}
-
 		public void Clear() { commands.Clear(); }
 		public void Release() { commands.Clear(); }
 		public void Dispose() { Release(); }

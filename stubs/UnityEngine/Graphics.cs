@@ -48,17 +48,14 @@ namespace UnityEngine
 
 		public void SetFloat(string name, float v) { SetFloat(Shader.PropertyToID(name), v); }
 		public void SetFloat(int id, float v) { values[id] = v; }
-		public float GetFloat(string name) { return Get(Shader.PropertyToID(name), 0f); }
 		public void SetVector(string name, Vector4 v) { SetVector(Shader.PropertyToID(name), v); }
 		public void SetVector(int id, Vector4 v) { values[id] = v; }
 		public Vector4 GetVector(string name) { return GetVector(Shader.PropertyToID(name)); }
 		public Vector4 GetVector(int id) { return Get(id, Vector4.zero); }
 		public void SetColor(string name, Color c) { values[Shader.PropertyToID(name)] = c; }
 		public void SetFloatArray(string name, float[] v) { values[Shader.PropertyToID(name)] = (float[])v.Clone(); }
-		public float[] GetFloatArray(string name) { return Get<float[]>(Shader.PropertyToID(name), null); }
 		public void SetTexture(string name, Texture t) { values[Shader.PropertyToID(name)] = t; }
 		public Texture GetTexture(string name) { return Get<Texture>(Shader.PropertyToID(name), null); }
-		public void SetTextureScale(string name, Vector2 s) { values[Shader.PropertyToID(name + "_ST")] = s; }
 		public Vector2 GetTextureScale(string name) { return Get(Shader.PropertyToID(name + "_ST"), Vector2.one); }
 		public Vector2 GetTextureOffset(string name) { return Get(Shader.PropertyToID(name + "_Offset"), Vector2.zero); }
 	}
@@ -301,9 +298,8 @@ namespace UnityEngine
 
 	public static class Graphics
 	{
-		// The last command buffer executed, and how many draws all executed buffers have held.
+		// The last command buffer executed.
 		public static CommandBuffer lastExecuted;
-		public static int drawsExecuted;
 
 		// Point-sampled copy of the source's pixels, scaled to the target's size.
 		public static void Blit(Texture source, RenderTexture dest)
@@ -325,7 +321,8 @@ namespace UnityEngine
 			Array.Copy(src.pixels, dst.pixels, Math.Min(src.pixels.Length, dst.pixels.Length));
 		}
 
-		// Runs the recorded commands: targets are set and cleared for real, draws are counted.
+		// Runs the recorded commands: targets are set and cleared for real; draws stay recorded,
+		// not rasterised.
 		public static void ExecuteCommandBuffer(CommandBuffer cb)
 		{
 			List<RenderTargetIdentifier> targets = new List<RenderTargetIdentifier>();
@@ -339,7 +336,6 @@ namespace UnityEngine
 						foreach (RenderTargetIdentifier t in targets)
 							if (t.texture is RenderTexture rt) rt.Fill(c.color, t.slice);
 						break;
-					case "DrawRenderer": case "DrawMesh": case "DrawProcedural": drawsExecuted++; break;
 				}
 			}
 			lastExecuted = cb;

@@ -136,7 +136,6 @@ namespace UnityEngine
             return AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
         }
 
-        public static Quaternion Euler(Vector3 euler) { return Euler(euler.x, euler.y, euler.z); }
 
         // 0..180 degrees; |dot| makes q and -q the same rotation. Worked in double and normalised,
         // so a rotation compared with itself gives 0 rather than float noise.
@@ -356,7 +355,6 @@ namespace UnityEngine
 
         public static Color clear { get { return new Color(0f, 0f, 0f, 0f); } }
         public static Color white { get { return new Color(1f, 1f, 1f, 1f); } }
-        public static Color black { get { return new Color(0f, 0f, 0f, 1f); } }
 
         // Scales every channel, alpha included.
         public static Color operator *(Color c, float d) { return new Color(c.r * d, c.g * d, c.b * d, c.a * d); }

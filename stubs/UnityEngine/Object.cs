@@ -74,7 +74,6 @@ namespace UnityEngine
 		internal static readonly List<GameObject> scene = new List<GameObject>();
 		internal readonly List<Component> components = new List<Component>();
 		readonly Transform t;
-		bool active = true;
 
 		public int layer;
 
@@ -91,10 +90,8 @@ namespace UnityEngine
 
 		public Transform transform { get { return t; } }
 		public GameObject gameObject { get { return this; } }
-		public bool activeSelf { get { return active; } }
-		public bool activeInHierarchy { get { return active && (t.parent == null || t.parent.gameObject.activeInHierarchy); } }
-
-		public void SetActive(bool value) { active = value; }
+		// Nothing here deactivates an object: every object in the scene is active.
+		public bool activeInHierarchy { get { return !destroyed; } }
 
 		public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
 
@@ -126,17 +123,16 @@ namespace UnityEngine
 		public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : class
 		{
 			List<T> found = new List<T>();
-			Collect(t, includeInactive, found);
+			Collect(t, found);
 			return found.ToArray();
 		}
 
-		static void Collect<T>(Transform at, bool includeInactive, List<T> found) where T : class
+		static void Collect<T>(Transform at, List<T> found) where T : class
 		{
-			if (!includeInactive && !at.gameObject.activeInHierarchy) return;
 			foreach (Component c in at.gameObject.components)
 				if (c is T t) found.Add(t);
 			for (int i = 0; i < at.childCount; i++)
-				Collect(at.GetChild(i), includeInactive, found);
+				Collect(at.GetChild(i), found);
 		}
 
 		public T GetComponentInParent<T>() where T : class
@@ -272,8 +268,8 @@ namespace UnityEngine
 			}
 		}
 
-		public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
-		public Vector3 localEulerAngles { get { return localRotation.eulerAngles; } set { localRotation = Quaternion.Euler(value); } }
+		public Vector3 eulerAngles { get { return rotation.eulerAngles; } }
+		public Vector3 localEulerAngles { get { return localRotation.eulerAngles; } }
 
 		public Vector3 forward { get { return rotation * Vector3.forward; } }
 		public Vector3 up { get { return rotation * Vector3.up; } }
@@ -287,7 +283,6 @@ namespace UnityEngine
 
 		public Vector3 TransformPoint(Vector3 p) { return localToWorldMatrix.MultiplyPoint3x4(p); }
 		public Vector3 InverseTransformPoint(Vector3 p) { return worldToLocalMatrix.MultiplyPoint3x4(p); }
-		public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
 		public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
 
 		public bool IsChildOf(Transform t)
