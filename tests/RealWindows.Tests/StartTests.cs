@@ -43,7 +43,7 @@ namespace RealWindows.Tests
 
 		// Started as the game starts it, from a game folder that is complete or broken.
 		[Theory]
-		[InlineData("shipped", "shaders loaded from", true)]
+		[InlineData("shipped", "settings loaded (maxDistance=150, maxInteriors=32, path=Forward, event=AfterForwardOpaque, excluded=0)", true)]
 		[InlineData("no settings", "settings.cfg not found", true)]
 		[InlineData("disabled", "disabled in settings.cfg", false)]
 		[InlineData("no bundle", "shader bundle missing", false)]
