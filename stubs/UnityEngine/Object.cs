@@ -49,16 +49,12 @@ namespace UnityEngine
 
 		internal virtual void OnDestroyed() { destroyed = true; }
 
-		// Components of the active objects in the scene, as the engine's search returns them.
+		// Components of the objects in the scene, which are all active.
 		public static T[] FindObjectsOfType<T>() where T : Object
 		{
 			List<T> found = new List<T>();
-			foreach (GameObject go in GameObject.scene.ToArray())
-			{
-				if (!go.activeInHierarchy) continue;
-				foreach (Component c in go.components)
-					if (c is T t) found.Add(t);
-			}
+			foreach (GameObject go in GameObject.scene)
+				found.AddRange(go.GetComponents<T>());
 			return found.ToArray();
 		}
 
@@ -148,7 +144,7 @@ namespace UnityEngine
 		public static GameObject Find(string name)
 		{
 			foreach (GameObject go in scene)
-				if (go.name == name && go.activeInHierarchy) return go;
+				if (go.name == name) return go;
 			return null;
 		}
 
