@@ -1671,6 +1671,7 @@ namespace RealWindows
             {
                 Detach();
                 DetachInside();
+                DetachLate();
             }
             if (switched || bufferGone)
                 staticAt = -1f; // @note New target: what it showed is no longer the same picture.
@@ -2024,8 +2025,6 @@ namespace RealWindows
 
         private void DetachInside()
         {
-            // Detaching the inside view always detaches the late buffer too.
-            DetachLate();
             if (!insideAttached)
                 return;
             if (insideCamera != null)

@@ -69,7 +69,7 @@ namespace RealWindows
             }
 
             // The state is set last, after Start, which may otherwise reset it.
-            kerbal.state = Kerbal.States.BAILED_OUT;
+            kerbal.state = Kerbal.States.ALIVE;
         }
 
         public static void Process(Part part)

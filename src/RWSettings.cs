@@ -145,6 +145,8 @@ namespace RealWindows
                     if (l == "ctrl" || l == "control") { c.ctrl = true; continue; }
                     if (l == "shift") { c.shift = true; continue; }
                     KeyCode k;
+                    // A bare digit names the number key, not a raw key code.
+                    if (t.Length == 1 && char.IsDigit(t[0])) t = "Alpha" + t;
                     try { k = (KeyCode)Enum.Parse(typeof(KeyCode), t, true); }
                     catch (Exception) { return null; }
                     // The last non-modifier token is the trigger key and each earlier one becomes
@@ -298,16 +300,15 @@ namespace RealWindows
                 B(n, "verboseLogging",         ref verboseLogging);
                 F(n, "flipY",                  ref flipY);
 
-                // A glassTint component that is not a number makes float.Parse throw, which ends
-                // Load in the catch below; settings read before this point keep their file values,
-                // everything after stays at its default. Fewer than three parts leaves the
-                // default, extra parts are ignored and alpha is always 1.
+                // A glassTint component that is not a number, or fewer than three parts, leaves
+                // the default; extra parts are ignored and alpha is always 1.
                 string col = n.GetValue("glassTint");
                 if (!string.IsNullOrEmpty(col))
                 {
                     string[] p = col.Split(',');
                     if (p.Length >= 3)
-                        glassTint = new Color(P(p[0]), P(p[1]), P(p[2]), 1f);
+                        try { glassTint = new Color(P(p[0]), P(p[1]), P(p[2]), 1f); }
+                        catch (Exception) { }
                 }
 
                 string ex = n.GetValue("excludeParts");
@@ -424,7 +425,9 @@ namespace RealWindows
         {
             string x = n.GetValue(k);
             if (string.IsNullOrEmpty(x)) return def;
-            try { return (KeyCode)Enum.Parse(typeof(KeyCode), x.Trim(), true); }
+            string t = x.Trim();
+            if (t.Length == 1 && char.IsDigit(t[0])) t = "Alpha" + t;
+            try { return (KeyCode)Enum.Parse(typeof(KeyCode), t, true); }
             catch (Exception) { RWLog.Warn("unknown key '{0}' for {1}", x, k); return def; }
         }
     }

@@ -82,6 +82,7 @@ namespace RealWindows.Tests
 			jeb.InPart = null;
 			Frames(1);
 			Assert.Equal(scene.pod, jeb.InPart);
+			Assert.Equal(Kerbal.States.ALIVE, jeb.state);
 			Assert.Equal(1, Portraits(jeb));
 
 			// The gallery drops his portrait; only live crew of the roster get it back.

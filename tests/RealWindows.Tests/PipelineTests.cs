@@ -159,8 +159,12 @@ namespace RealWindows.Tests
 		[Fact]
 		public void PutsBackACompositeBufferSomethingElseRemoved()
 		{
+			RWSettings.insideRedraw = false;
 			scene.Start();
 			Frames(1);
+			// Without the inside view the cut-out glass buffer still follows the flight camera.
+			Assert.Null(Buffer(CameraEvent.AfterForwardAlpha, "RealWindows inside view"));
+			Assert.NotNull(Buffer(CameraEvent.AfterForwardAlpha, "RealWindows cut-out glass"));
 			scene.camera.RemoveCommandBuffer(CameraEvent.AfterForwardOpaque, Buffer(CameraEvent.AfterForwardOpaque, "RealWindows composite"));
 			// The camera is checked every 2 s.
 			scene.dt = 2.5f;
