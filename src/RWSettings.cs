@@ -145,9 +145,7 @@ namespace RealWindows
                     if (l == "ctrl" || l == "control") { c.ctrl = true; continue; }
                     if (l == "shift") { c.shift = true; continue; }
                     KeyCode k;
-                    // A bare digit names the number key, not a raw key code.
-                    if (t.Length == 1 && char.IsDigit(t[0])) t = "Alpha" + t;
-                    try { k = (KeyCode)Enum.Parse(typeof(KeyCode), t, true); }
+                    try { k = KeyName(t); }
                     catch (Exception) { return null; }
                     // The last non-modifier token is the trigger key and each earlier one becomes
                     // a held key. For example, "Ctrl+A+B" gives ctrl, exact=[A], key=B, and "Alt"
@@ -425,10 +423,15 @@ namespace RealWindows
         {
             string x = n.GetValue(k);
             if (string.IsNullOrEmpty(x)) return def;
-            string t = x.Trim();
-            if (t.Length == 1 && char.IsDigit(t[0])) t = "Alpha" + t;
-            try { return (KeyCode)Enum.Parse(typeof(KeyCode), t, true); }
+            try { return KeyName(x.Trim()); }
             catch (Exception) { RWLog.Warn("unknown key '{0}' for {1}", x, k); return def; }
+        }
+
+        // A bare digit names the number key, not a raw key code; other names throw when unknown.
+        static KeyCode KeyName(string t)
+        {
+            if (t.Length == 1 && char.IsDigit(t[0])) t = "Alpha" + t;
+            return (KeyCode)Enum.Parse(typeof(KeyCode), t, true);
         }
     }
 }
