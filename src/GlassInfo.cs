@@ -141,13 +141,13 @@ namespace RealWindows
 			{
 				return GlassInfo.None;
 			}
-			if (byMaterial.TryGetValue(m, out var value))
+			if (byMaterial.TryGetValue(m, out var info))
 			{
-				return value;
+				return info;
 			}
-			value = Detect(m);
-			byMaterial[m] = value;
-			return value;
+			info = Detect(m);
+			byMaterial[m] = info;
+			return info;
 		}
 
 		/// <summary>
@@ -156,12 +156,12 @@ namespace RealWindows
 		/// </summary>
 		public static bool NamedAsGlass(string name)
 		{
-			bool flag = false;
-			for (int i = 0; i < GlassNames.Length && !flag; i++)
+			bool glassWord = false;
+			for (int i = 0; i < GlassNames.Length && !glassWord; i++)
 			{
-				flag = (name.IndexOf(GlassNames[i], StringComparison.OrdinalIgnoreCase) >= 0);
+				glassWord = name.IndexOf(GlassNames[i], StringComparison.OrdinalIgnoreCase) >= 0;
 			}
-			if (!flag)
+			if (!glassWord)
 			{
 				return false;
 			}
@@ -196,8 +196,8 @@ namespace RealWindows
 			GlassInfo glassInfo = new GlassInfo();
 			DetectGloss(m, glassInfo);
 			DetectLight(m, glassInfo);
-			glassInfo.albedo = (m.HasProperty("_MainTex") ? m.GetTexture("_MainTex") : null);
-			glassInfo.informative = (glassInfo.glossUsable || glassInfo.light != null);
+			glassInfo.albedo = m.HasProperty("_MainTex") ? m.GetTexture("_MainTex") : null;
+			glassInfo.informative = glassInfo.glossUsable || glassInfo.light != null;
 			return glassInfo;
 		}
 
@@ -205,24 +205,24 @@ namespace RealWindows
 		{
 			for (int i = 0; i < LightProps.Length; i++)
 			{
-				string text = LightProps[i];
-				if (!m.HasProperty(text))
+				string prop = LightProps[i];
+				if (!m.HasProperty(prop))
 				{
 					continue;
 				}
-				Texture texture = m.GetTexture(text);
-				if (!(texture == null))
+				Texture texture = m.GetTexture(prop);
+				if (texture != null)
 				{
-					float[] array = Stats(texture, 5, RWSettings.lightThreshold);
+					float[] stats = Stats(texture, 5, RWSettings.lightThreshold);
 					// A light map is used only if the lit share is between the minimum and the
 					// glass maximum and brightness spans at least 0.3.
-					if (!(array[0] < RWSettings.lightMinFraction) && !(array[0] > RWSettings.glassMaxFraction) && !(array[2] - array[1] < 0.3f))
+					if (!(stats[0] < RWSettings.lightMinFraction) && !(stats[0] > RWSettings.glassMaxFraction) && !(stats[2] - stats[1] < 0.3f))
 					{
-						Vector2 textureScale = m.GetTextureScale(text);
-						Vector2 textureOffset = m.GetTextureOffset(text);
+						Vector2 textureScale = m.GetTextureScale(prop);
+						Vector2 textureOffset = m.GetTextureOffset(prop);
 						g.light = texture;
 						g.lightST = new Vector4(textureScale.x, textureScale.y, textureOffset.x, textureOffset.y);
-						g.litFraction = array[0];
+						g.litFraction = stats[0];
 						break;
 					}
 				}
@@ -231,47 +231,47 @@ namespace RealWindows
 
 		private static void DetectGloss(Material m, GlassInfo g)
 		{
-			string text = null;
-			int num = 0;
+			string prop = null;
+			int channel = 0;
 			if (m.HasProperty("_MetallicGlossMap") && m.GetTexture("_MetallicGlossMap") != null)
 			{
-				text = "_MetallicGlossMap";
-				num = 4;
+				prop = "_MetallicGlossMap";
+				channel = 4;
 			}
 			else if (m.HasProperty("_SpecGlossMap") && m.GetTexture("_SpecGlossMap") != null)
 			{
-				text = "_SpecGlossMap";
-				num = 4;
+				prop = "_SpecGlossMap";
+				channel = 4;
 			}
 			else if (m.HasProperty("_SpecMap") && m.GetTexture("_SpecMap") != null)
 			{
-				text = "_SpecMap";
-				num = 5;
+				prop = "_SpecMap";
+				channel = 5;
 			}
-			else if (((m.shader != null) ? m.shader.name : "").IndexOf("Specular", StringComparison.OrdinalIgnoreCase) >= 0 || m.HasProperty("_Shininess") || m.HasProperty("_SpecColor"))
+			else if ((m.shader != null ? m.shader.name : "").IndexOf("Specular", StringComparison.OrdinalIgnoreCase) >= 0 || m.HasProperty("_Shininess") || m.HasProperty("_SpecColor"))
 			{
 				if (m.HasProperty("_MainTex") && m.GetTexture("_MainTex") != null)
 				{
-					text = "_MainTex";
-					num = 4;
+					prop = "_MainTex";
+					channel = 4;
 				}
 			}
-			if (text == null)
+			if (prop == null)
 			{
 				return;
 			}
-			Texture texture = m.GetTexture(text);
-			Vector2 textureScale = m.GetTextureScale(text);
-			Vector2 textureOffset = m.GetTextureOffset(text);
-			float[] array = Stats(texture, num, RWSettings.glassThreshold);
-			g.glossyFraction = array[0];
-			g.source = text + ((num == 4) ? ".a" : ".lum");
-			g.glossUsable = (array[0] >= RWSettings.glassMinFraction && array[0] <= RWSettings.glassMaxFraction && array[2] - array[1] >= 0.3f);
+			Texture texture = m.GetTexture(prop);
+			Vector2 textureScale = m.GetTextureScale(prop);
+			Vector2 textureOffset = m.GetTextureOffset(prop);
+			float[] stats = Stats(texture, channel, RWSettings.glassThreshold);
+			g.glossyFraction = stats[0];
+			g.source = prop + (channel == 4 ? ".a" : ".lum");
+			g.glossUsable = stats[0] >= RWSettings.glassMinFraction && stats[0] <= RWSettings.glassMaxFraction && stats[2] - stats[1] >= 0.3f;
 			if (g.glossUsable)
 			{
 				g.tex = texture;
 				g.st = new Vector4(textureScale.x, textureScale.y, textureOffset.x, textureOffset.y);
-				g.channel = num;
+				g.channel = channel;
 			}
 		}
 
@@ -282,44 +282,44 @@ namespace RealWindows
 		private static float[] Stats(Texture tex, int channel, float threshold)
 		{
 			string key = tex.GetInstanceID() + ":" + channel + ":" + threshold;
-			if (statsByTexture.TryGetValue(key, out var value))
+			if (statsByTexture.TryGetValue(key, out var stats))
 			{
-				return value;
+				return stats;
 			}
-			value = new float[3];
+			stats = new float[3];
 			RenderTexture active = RenderTexture.active;
-			RenderTexture renderTexture = null;
-			Texture2D texture2D = null;
+			RenderTexture rt = null;
+			Texture2D readback = null;
 			try
 			{
-				renderTexture = RenderTexture.GetTemporary(64, 64, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Linear);
-				Graphics.Blit(tex, renderTexture);
-				RenderTexture.active = renderTexture;
-				texture2D = new Texture2D(64, 64, TextureFormat.RGBA32, mipmap: false, linear: true);
-				texture2D.ReadPixels(new Rect(0f, 0f, 64f, 64f), 0, 0, recalculateMipMaps: false);
-				Color32[] pixels = texture2D.GetPixels32();
-				int num = 0;
-				float num2 = 1f;
-				float num3 = 0f;
+				rt = RenderTexture.GetTemporary(64, 64, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Linear);
+				Graphics.Blit(tex, rt);
+				RenderTexture.active = rt;
+				readback = new Texture2D(64, 64, TextureFormat.RGBA32, mipmap: false, linear: true);
+				readback.ReadPixels(new Rect(0f, 0f, 64f, 64f), 0, 0, recalculateMipMaps: false);
+				Color32[] pixels = readback.GetPixels32();
+				int lit = 0;
+				float min = 1f;
+				float max = 0f;
 				for (int i = 0; i < pixels.Length; i++)
 				{
-					float num4 = Channel(pixels[i], channel);
-					if (num4 >= threshold)
+					float v = Channel(pixels[i], channel);
+					if (v >= threshold)
 					{
-						num++;
+						lit++;
 					}
-					if (num4 < num2)
+					if (v < min)
 					{
-						num2 = num4;
+						min = v;
 					}
-					if (num4 > num3)
+					if (v > max)
 					{
-						num3 = num4;
+						max = v;
 					}
 				}
-				value[0] = (float)num / (float)pixels.Length;
-				value[1] = num2;
-				value[2] = num3;
+				stats[0] = (float)lit / pixels.Length;
+				stats[1] = min;
+				stats[2] = max;
 			}
 			catch (Exception ex)
 			{
@@ -329,17 +329,17 @@ namespace RealWindows
 			{
 				// Restores the previously active render target even after a failure.
 				RenderTexture.active = active;
-				if (renderTexture != null)
+				if (rt != null)
 				{
-					RenderTexture.ReleaseTemporary(renderTexture);
+					RenderTexture.ReleaseTemporary(rt);
 				}
-				if (texture2D != null)
+				if (readback != null)
 				{
-					UnityEngine.Object.Destroy(texture2D);
+					UnityEngine.Object.Destroy(readback);
 				}
 			}
-			statsByTexture[key] = value;
-			return value;
+			statsByTexture[key] = stats;
+			return stats;
 		}
 
 		public static float Channel(Color32 c, int channel)
@@ -349,15 +349,15 @@ namespace RealWindows
 			default:
 				return 0f;
 			case 1:
-				return (float)(int)c.r / 255f;
+				return c.r / 255f;
 			case 2:
-				return (float)(int)c.g / 255f;
+				return c.g / 255f;
 			case 3:
-				return (float)(int)c.b / 255f;
+				return c.b / 255f;
 			case 4:
-				return (float)(int)c.a / 255f;
+				return c.a / 255f;
 			case 5:
-				return (0.299f * (float)(int)c.r + 0.587f * (float)(int)c.g + 0.114f * (float)(int)c.b) / 255f;
+				return (0.299f * c.r + 0.587f * c.g + 0.114f * c.b) / 255f;
 			}
 		}
 	}

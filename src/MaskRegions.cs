@@ -40,159 +40,159 @@ namespace RealWindows
 		public static byte[] Build(int w, int h, byte[] gloss, byte[] light, byte[] open, byte[] cover, byte[] rgb, MaskParams p, List<string> report)
 		{
 			int length = w * h;
-			int[] array = new int[length];
-			byte[] array2 = new byte[length];
+			int[] label = new int[length];
+			byte[] state = new byte[length];
 			// Opening evidence counts only under cover; "near" widens it by at least 2 pixels, or
 			// w/128 (8 for a 1024-wide texture).
 			bool[] src = Threshold(open, cover, p.openEvidence);
 			bool[] near = Dilate(src, w, h, Math.Max(2, w / 128));
-			List<Region> list = new List<Region>();
+			List<Region> regions = new List<Region>();
 			// Shared queue sized to the whole texture, reused by every flood fill, since no fill
 			// can enqueue a pixel twice.
-			int[] array3 = new int[length];
+			int[] queue = new int[length];
 			for (int i = 0; i < length; i++)
 			{
-				if (cover[i] != 0 && array[i] == 0 && IsSeed(i, gloss, light, open, p))
+				if (cover[i] != 0 && label[i] == 0 && IsSeed(i, gloss, light, open, p))
 				{
 					Region region = new Region
 					{
-						id = list.Count + 1
+						id = regions.Count + 1
 					};
-					Collect(i, region, array, array3, w, h, gloss, light, open, cover, p, src, near, rgb);
-					list.Add(region);
+					Collect(i, region, label, queue, w, h, gloss, light, open, cover, p, src, near, rgb);
+					regions.Add(region);
 				}
 			}
 			// Part-wide facts, gathered first because one region's verdict depends on whether any
 			// other region matched these patterns.
-			bool flag = false;
-			bool flag2 = false;
-			bool flag3 = false;
-			for (int j = 0; j < list.Count; j++)
+			bool litTintedOpen = false;
+			bool unlitTintedOpen = false;
+			bool tintedNearOpen = false;
+			for (int j = 0; j < regions.Count; j++)
 			{
-				Region region2 = list[j];
+				Region region = regions[j];
 				// Lit when at least half its pixels reach the light seed level, e.g. 50 of 100.
-				region2.lit = region2.litCount * 2 >= region2.area;
-				region2.tinted = region2.meanB - region2.meanR >= p.tintThreshold;
-				if (region2.area >= p.minArea && region2.lit && region2.tinted && (float)region2.openNear / (float)region2.area >= p.minOpenLit)
+				region.lit = region.litCount * 2 >= region.area;
+				region.tinted = region.meanB - region.meanR >= p.tintThreshold;
+				if (region.area >= p.minArea && region.lit && region.tinted && (float)region.openNear / region.area >= p.minOpenLit)
 				{
-					flag = true;
+					litTintedOpen = true;
 				}
-				if (region2.area >= p.minArea && !region2.lit && region2.tinted && (float)region2.openHere / (float)region2.area >= p.minOpenFraction)
+				if (region.area >= p.minArea && !region.lit && region.tinted && (float)region.openHere / region.area >= p.minOpenFraction)
 				{
-					flag2 = true;
+					unlitTintedOpen = true;
 				}
-				if (region2.area >= p.minArea && region2.tinted && (float)region2.openNear / (float)region2.area >= p.minOpenLit)
+				if (region.area >= p.minArea && region.tinted && (float)region.openNear / region.area >= p.minOpenLit)
 				{
-					flag3 = true;
+					tintedNearOpen = true;
 				}
 			}
-			int num = 0;
-			int num2 = 0;
-			for (int k = 0; k < list.Count; k++)
+			int windows = 0;
+			int rejected = 0;
+			for (int k = 0; k < regions.Count; k++)
 			{
-				Region region3 = list[k];
-				if (region3.area < p.minArea)
+				Region region = regions[k];
+				if (region.area < p.minArea)
 				{
-					region3.fate = Fate.Noise;
+					region.fate = Fate.Noise;
 					continue;
 				}
-				float num3 = (float)region3.openNear / (float)region3.area;
-				float num4 = (float)region3.openHere / (float)region3.area;
+				float nearFraction = (float)region.openNear / region.area;
+				float openFraction = (float)region.openHere / region.area;
 				// Dark, untinted, unlit region whose brightest mean channel stays within three
 				// colour tolerances.
-				bool flag4 = !region3.tinted && !region3.lit && Math.Max(region3.meanR, Math.Max(region3.meanG, region3.meanB)) <= p.colourTolerance * 3;
+				bool darkNeutral = !region.tinted && !region.lit && Math.Max(region.meanR, Math.Max(region.meanG, region.meanB)) <= p.colourTolerance * 3;
 				// Strongly red-shifted unlit region, three tint thresholds of red over blue.
-				bool flag5 = !region3.lit && region3.meanR - region3.meanB >= p.tintThreshold * 3 && region3.meanR >= region3.meanG;
-				bool flag7;
+				bool reddish = !region.lit && region.meanR - region.meanB >= p.tintThreshold * 3 && region.meanR >= region.meanG;
+				bool accept;
 				// Mode flags are checked in this order, so seedAllCovered overrides the rest and
 				// acceptAll applies only when neither seeding mode is set.
 				if (p.seedAllCovered)
 				{
-					flag7 = (num4 >= p.minOpenFraction && !(flag4 && flag3) && !flag5);
+					accept = openFraction >= p.minOpenFraction && !(darkNeutral && tintedNearOpen) && !reddish;
 				}
 				else if (p.seedFromOpenings)
 				{
-					flag7 = region3.tinted;
+					accept = region.tinted;
 				}
 				else if (p.acceptAll)
 				{
-					flag7 = true;
+					accept = true;
 				}
-				else if (region3.lit && region3.tinted)
+				else if (region.lit && region.tinted)
 				{
-					flag7 = (num3 >= p.minOpenLit);
+					accept = nearFraction >= p.minOpenLit;
 				}
-				else if (region3.lit)
+				else if (region.lit)
 				{
 					// A lit but untinted region passes only if no lit tinted region already
 					// qualified for the part.
-					flag7 = (!flag && num4 >= p.minOpenFraction);
+					accept = !litTintedOpen && openFraction >= p.minOpenFraction;
 				}
 				else
 				{
 					// Unlit regions are accepted only when the material has no light map.
-					flag7 = (!p.hasLightmap && num4 >= p.minOpenFraction && (region3.tinted || (!flag2 && !p.partLit)) && !flag5);
+					accept = !p.hasLightmap && openFraction >= p.minOpenFraction && (region.tinted || (!unlitTintedOpen && !p.partLit)) && !reddish;
 				}
-				region3.fate = ((!flag7) ? Fate.Rejected : Fate.Window);
-				if (flag7)
+				region.fate = accept ? Fate.Window : Fate.Rejected;
+				if (accept)
 				{
-					num++;
+					windows++;
 				}
 				else
 				{
-					num2++;
+					rejected++;
 				}
 				if (report != null)
 				{
-					report.Add($"{(flag7 ? "window" : "rejected")}{((!region3.lit) ? "" : " lit")} area {region3.area} open {num4:P0} colour ({region3.meanR},{region3.meanG},{region3.meanB})");
+					report.Add($"{(accept ? "window" : "rejected")}{(region.lit ? " lit" : "")} area {region.area} open {openFraction:P0} colour ({region.meanR},{region.meanG},{region.meanB})");
 				}
 			}
 			for (int l = 0; l < length; l++)
 			{
-				if (array[l] == 0)
+				if (label[l] == 0)
 				{
 					continue;
 				}
-				Fate fate = list[array[l] - 1].fate;
+				Fate fate = regions[label[l] - 1].fate;
 				// Only pixels near the region's mean colour become window here; the rest are left
 				// 0 so Grow may reclaim them from the core outward.
-				if (fate == Fate.Window && IsCore(l, list[array[l] - 1], rgb, p))
+				if (fate == Fate.Window && IsCore(l, regions[label[l] - 1], rgb, p))
 				{
-					array2[l] = 255;
+					state[l] = Window;
 				}
 				else if (fate == Fate.Rejected)
 				{
-					array2[l] = 64;
+					state[l] = Rejected;
 				}
 			}
-			if (num > 0)
+			if (windows > 0)
 			{
 				// Islands are not filled when every covered pixel already seeds one region.
-				int num7 = p.seedAllCovered ? 0 : FillIslands(w, h, array2, cover, rgb, light, p, array3);
-				if (report != null && num7 > 0)
+				int islands = p.seedAllCovered ? 0 : FillIslands(w, h, state, cover, rgb, light, p, queue);
+				if (report != null && islands > 0)
 				{
-					report.Add($"islands {num7}");
+					report.Add($"islands {islands}");
 				}
-				Grow(w, h, array2, array, list, cover, rgb, light, p, array3);
+				Grow(w, h, state, label, regions, cover, rgb, light, p, queue);
 			}
 			if (p.addOpenings)
 			{
 				for (int m = 0; m < length; m++)
 				{
-					if (array2[m] == 0 && cover[m] != 0 && open[m] >= p.openEvidence)
+					if (state[m] == 0 && cover[m] != 0 && open[m] >= p.openEvidence)
 					{
-						array2[m] = 255;
-						num++;
+						state[m] = Window;
+						windows++;
 					}
 				}
 			}
-			if (num == 0)
+			if (windows == 0)
 			{
-				return array2;
+				return state;
 			}
 			// Close radius is at least 1, or w/512 (2 for a 1024-wide texture).
-			Close(array2, w, h, Math.Max(1, w / 512));
-			return Soften(array2, w, h);
+			Close(state, w, h, Math.Max(1, w / 512));
+			return Soften(state, w, h);
 		}
 
 		private static bool IsPanel(int i, Region r, byte[] rgb, MaskParams p)
@@ -229,8 +229,8 @@ namespace RealWindows
 			{
 				return false;
 			}
-			int num = p.colourTolerance * 2;
-			return Math.Abs(rgb[i * 3] - r.meanR) <= num && Math.Abs(rgb[i * 3 + 1] - r.meanG) <= num && Math.Abs(rgb[i * 3 + 2] - r.meanB) <= num;
+			int limit = p.colourTolerance * 2;
+			return Math.Abs(rgb[i * 3] - r.meanR) <= limit && Math.Abs(rgb[i * 3 + 1] - r.meanG) <= limit && Math.Abs(rgb[i * 3 + 2] - r.meanB) <= limit;
 		}
 
 		private static bool IsSeed(int i, byte[] gloss, byte[] light, byte[] open, MaskParams p)
@@ -253,7 +253,7 @@ namespace RealWindows
 		/// </summary>
 		private static void Collect(int start, Region r, int[] label, int[] queue, int w, int h, byte[] gloss, byte[] light, byte[] open, byte[] cover, MaskParams p, bool[] openHere, bool[] openNear, byte[] rgb)
 		{
-			int num = 0;
+			int head = 0;
 			int tail = 0;
 			Action<int> visit = delegate (int j)
 			{
@@ -265,42 +265,42 @@ namespace RealWindows
 			};
 			label[start] = r.id;
 			queue[tail++] = start;
-			while (num < tail)
+			while (head < tail)
 			{
-				int num2 = queue[num++];
+				int px = queue[head++];
 				r.area++;
-				if (openHere[num2])
+				if (openHere[px])
 				{
 					r.openHere++;
 				}
-				if (openNear[num2])
+				if (openNear[px])
 				{
 					r.openNear++;
 				}
-				if (light[num2] >= p.seedLight)
+				if (light[px] >= p.seedLight)
 				{
 					r.litCount++;
 				}
-				r.sumR += rgb[num2 * 3];
-				r.sumG += rgb[num2 * 3 + 1];
-				r.sumB += rgb[num2 * 3 + 2];
-				int x = num2 % w;
-				int y = num2 / w;
+				r.sumR += rgb[px * 3];
+				r.sumG += rgb[px * 3 + 1];
+				r.sumB += rgb[px * 3 + 2];
+				int x = px % w;
+				int y = px / w;
 				if (x > 0)
 				{
-					visit(num2 - 1);
+					visit(px - 1);
 				}
 				if (x < w - 1)
 				{
-					visit(num2 + 1);
+					visit(px + 1);
 				}
 				if (y > 0)
 				{
-					visit(num2 - w);
+					visit(px - w);
 				}
 				if (y < h - 1)
 				{
-					visit(num2 + w);
+					visit(px + w);
 				}
 			}
 			// Area is at least 1 because the start pixel is always counted, so the division is
@@ -316,7 +316,7 @@ namespace RealWindows
 		/// </summary>
 		private static int FillIslands(int w, int h, byte[] state, byte[] cover, byte[] rgb, byte[] light, MaskParams p, int[] queue)
 		{
-			int num = 0;
+			int filled = 0;
 			bool[] seen = new bool[state.Length];
 			for (int i = 0; i < state.Length; i++)
 			{
@@ -324,13 +324,13 @@ namespace RealWindows
 				{
 					continue;
 				}
-				int j = 0;
+				int head = 0;
 				int tail = 0;
-				int num2 = 0;
-				int num3 = 0;
-				long num4 = 0L;
-				long num5 = 0L;
-				long num6 = 0L;
+				int windows = 0;
+				int rejected = 0;
+				long sumR = 0L;
+				long sumG = 0L;
+				long sumB = 0L;
 				Action<int> visit = delegate (int k)
 				{
 					if (cover[k] != 0 && !seen[k])
@@ -341,71 +341,71 @@ namespace RealWindows
 				};
 				queue[tail++] = i;
 				seen[i] = true;
-				while (j < tail)
+				while (head < tail)
 				{
-					int l = queue[j++];
-					if (state[l] == 255)
+					int px = queue[head++];
+					if (state[px] == Window)
 					{
-						num2++;
+						windows++;
 						if (rgb != null)
 						{
-							num4 += rgb[l * 3];
-							num5 += rgb[l * 3 + 1];
-							num6 += rgb[l * 3 + 2];
+							sumR += rgb[px * 3];
+							sumG += rgb[px * 3 + 1];
+							sumB += rgb[px * 3 + 2];
 						}
 					}
-					else if (state[l] == 64)
+					else if (state[px] == Rejected)
 					{
-						num3++;
+						rejected++;
 					}
-					int x = l % w;
-					int y = l / w;
+					int x = px % w;
+					int y = px / w;
 					if (x > 0)
 					{
-						visit(l - 1);
+						visit(px - 1);
 					}
 					if (x < w - 1)
 					{
-						visit(l + 1);
+						visit(px + 1);
 					}
 					if (y > 0)
 					{
-						visit(l - w);
+						visit(px - w);
 					}
 					if (y < h - 1)
 					{
-						visit(l + w);
+						visit(px + w);
 					}
 				}
 				// Skips areas with too few window pixels, too small a window share, or more
 				// rejected than window pixels.
-				if (num2 < p.minArea || num2 < tail * p.islandFill || num3 > num2)
+				if (windows < p.minArea || windows < tail * p.islandFill || rejected > windows)
 				{
 					continue;
 				}
-				num++;
-				bool flag = false;
-				int num7 = 0;
+				filled++;
+				bool tinted = false;
+				int glassTop = 0;
 				if (rgb != null && p.colourTolerance >= 0)
 				{
-					int r = (int)(num4 / num2);
-					int g = (int)(num5 / num2);
-					int num8 = (int)(num6 / num2);
-					flag = (num8 - r >= p.tintThreshold);
-					num7 = Math.Max(r, Math.Max(g, num8));
+					int r = (int)(sumR / windows);
+					int g = (int)(sumG / windows);
+					int b = (int)(sumB / windows);
+					tinted = b - r >= p.tintThreshold;
+					glassTop = Math.Max(r, Math.Max(g, b));
 				}
 				for (int m = 0; m < tail; m++)
 				{
-					int num9 = queue[m];
+					int px = queue[m];
 					// In a tinted island, unlit dark neutral pixels are left as they are, so
 					// frames between panes stay out.
-					if (!flag || state[num9] == 255 || !Unlit(num9, light, p) || !DarkNeutral(rgb[num9 * 3], rgb[num9 * 3 + 1], rgb[num9 * 3 + 2], num7, p))
+					if (!tinted || state[px] == Window || !Unlit(px, light, p) || !DarkNeutral(rgb[px * 3], rgb[px * 3 + 1], rgb[px * 3 + 2], glassTop, p))
 					{
-						state[num9] = 255;
+						state[px] = Window;
 					}
 				}
 			}
-			return num;
+			return filled;
 		}
 
 		/// <summary>
@@ -414,10 +414,10 @@ namespace RealWindows
 		/// </summary>
 		private static void Grow(int w, int h, byte[] state, int[] label, List<Region> regions, byte[] cover, byte[] rgb, byte[] light, MaskParams p, int[] queue)
 		{
-			int num = w * h;
-			float[] refc = new float[num * 3];
-			int[] depth = new int[num];
-			int num2 = 0;
+			int count = w * h;
+			float[] refc = new float[count * 3];
+			int[] depth = new int[count];
+			int head = 0;
 			int tail = 0;
 			int tol = p.colourTolerance;
 			Action<int, int> step = delegate (int from, int to)
@@ -426,30 +426,30 @@ namespace RealWindows
 				{
 					return;
 				}
-				int num3 = to * 3;
-				int num4 = from * 3;
+				int toRgb = to * 3;
+				int fromRgb = from * 3;
 				Region region = regions[label[from] - 1];
 				if (IsPanel(to, region, rgb, p) || IsFrame(to, region, rgb, light, p))
 				{
 					return;
 				}
-				if (Math.Abs(rgb[num3] - refc[num4]) > tol || Math.Abs(rgb[num3 + 1] - refc[num4 + 1]) > tol || Math.Abs(rgb[num3 + 2] - refc[num4 + 2]) > tol)
+				if (Math.Abs(rgb[toRgb] - refc[fromRgb]) > tol || Math.Abs(rgb[toRgb + 1] - refc[fromRgb + 1]) > tol || Math.Abs(rgb[toRgb + 2] - refc[fromRgb + 2]) > tol)
 				{
 					return;
 				}
-				state[to] = 255;
+				state[to] = Window;
 				label[to] = label[from];
 				depth[to] = depth[from] + 1;
 				// The reference moves a quarter of the way toward each new pixel, e.g. 100 toward
 				// 120 gives 105, so gradual shading passes but a sharp edge stops growth.
-				refc[num3] = refc[num4] + (rgb[num3] - refc[num4]) * 0.25f;
-				refc[num3 + 1] = refc[num4 + 1] + (rgb[num3 + 1] - refc[num4 + 1]) * 0.25f;
-				refc[num3 + 2] = refc[num4 + 2] + (rgb[num3 + 2] - refc[num4 + 2]) * 0.25f;
+				refc[toRgb] = refc[fromRgb] + (rgb[toRgb] - refc[fromRgb]) * 0.25f;
+				refc[toRgb + 1] = refc[fromRgb + 1] + (rgb[toRgb + 1] - refc[fromRgb + 1]) * 0.25f;
+				refc[toRgb + 2] = refc[fromRgb + 2] + (rgb[toRgb + 2] - refc[fromRgb + 2]) * 0.25f;
 				queue[tail++] = to;
 			};
-			for (int i = 0; i < num; i++)
+			for (int i = 0; i < count; i++)
 			{
-				if (state[i] != 255 || label[i] == 0)
+				if (state[i] != Window || label[i] == 0)
 				{
 					continue;
 				}
@@ -462,45 +462,45 @@ namespace RealWindows
 					queue[tail++] = i;
 				}
 			}
-			while (num2 < tail)
+			while (head < tail)
 			{
-				int num3 = queue[num2++];
-				Region region2 = regions[label[num3] - 1];
+				int px = queue[head++];
+				Region region = regions[label[px] - 1];
 				// Growth depth is capped per region at sqrt(area)*growLimit+2, so a region of 400
 				// pixels with limit 1 spreads at most 22 steps.
-				if (depth[num3] >= (int)(Math.Sqrt(region2.area) * p.growLimit) + 2)
+				if (depth[px] >= (int)(Math.Sqrt(region.area) * p.growLimit) + 2)
 				{
 					continue;
 				}
-				int num4 = num3 % w;
-				int num5 = num3 / w;
-				if (num4 > 0)
+				int x = px % w;
+				int y = px / w;
+				if (x > 0)
 				{
-					step(num3, num3 - 1);
+					step(px, px - 1);
 				}
-				if (num4 < w - 1)
+				if (x < w - 1)
 				{
-					step(num3, num3 + 1);
+					step(px, px + 1);
 				}
-				if (num5 > 0)
+				if (y > 0)
 				{
-					step(num3, num3 - w);
+					step(px, px - w);
 				}
-				if (num5 < h - 1)
+				if (y < h - 1)
 				{
-					step(num3, num3 + w);
+					step(px, px + w);
 				}
 			}
 		}
 
 		private static bool[] Threshold(byte[] v, byte[] cover, byte t)
 		{
-			bool[] array = new bool[v.Length];
+			bool[] result = new bool[v.Length];
 			for (int i = 0; i < v.Length; i++)
 			{
-				array[i] = (cover[i] != 0 && v[i] >= t);
+				result[i] = cover[i] != 0 && v[i] >= t;
 			}
-			return array;
+			return result;
 		}
 
 		/// <summary>
@@ -510,42 +510,42 @@ namespace RealWindows
 		/// </summary>
 		private static bool[] Dilate(bool[] src, int w, int h, int r)
 		{
-			bool[] array = new bool[src.Length];
-			bool[] array2 = new bool[src.Length];
+			bool[] rows = new bool[src.Length];
+			bool[] result = new bool[src.Length];
 			for (int i = 0; i < h; i++)
 			{
 				// Start far to the left so nothing is marked before the first set pixel.
-				int num = -1000000;
+				int lastSet = -1000000;
 				for (int j = 0; j < w + r; j++)
 				{
 					if (j < w && src[i * w + j])
 					{
-						num = j;
+						lastSet = j;
 					}
-					int num2 = j - r;
-					if (num2 >= 0 && num2 < w && j - num <= 2 * r)
+					int target = j - r;
+					if (target >= 0 && target < w && j - lastSet <= 2 * r)
 					{
-						array[i * w + num2] = true;
+						rows[i * w + target] = true;
 					}
 				}
 			}
 			for (int k = 0; k < w; k++)
 			{
-				int num3 = -1000000;
+				int lastSet = -1000000;
 				for (int l = 0; l < h + r; l++)
 				{
-					if (l < h && array[l * w + k])
+					if (l < h && rows[l * w + k])
 					{
-						num3 = l;
+						lastSet = l;
 					}
-					int num4 = l - r;
-					if (num4 >= 0 && num4 < h && l - num3 <= 2 * r)
+					int target = l - r;
+					if (target >= 0 && target < h && l - lastSet <= 2 * r)
 					{
-						array2[num4 * w + k] = true;
+						result[target * w + k] = true;
 					}
 				}
 			}
-			return array2;
+			return result;
 		}
 
 		/// <summary>
@@ -557,63 +557,63 @@ namespace RealWindows
 			bool[] src = new bool[state.Length];
 			for (int i = 0; i < state.Length; i++)
 			{
-				src[i] = (state[i] == 255);
+				src[i] = state[i] == Window;
 			}
-			bool[] array = Dilate(src, w, h, r);
-			bool[] array2 = new bool[state.Length];
+			bool[] grown = Dilate(src, w, h, r);
+			bool[] outside = new bool[state.Length];
 			for (int j = 0; j < state.Length; j++)
 			{
-				array2[j] = !array[j];
+				outside[j] = !grown[j];
 			}
-			bool[] array3 = Dilate(array2, w, h, r);
+			bool[] outsideGrown = Dilate(outside, w, h, r);
 			for (int k = 0; k < state.Length; k++)
 			{
-				if (!array3[k] && state[k] == 0)
+				if (!outsideGrown[k] && state[k] == 0)
 				{
-					state[k] = 255;
+					state[k] = Window;
 				}
 			}
 		}
 
 		private static byte[] Soften(byte[] state, int w, int h)
 		{
-			byte[] array = new byte[state.Length];
+			byte[] result = new byte[state.Length];
 			for (int i = 0; i < h; i++)
 			{
 				for (int j = 0; j < w; j++)
 				{
-					int num = 0;
-					int num2 = 0;
+					int sum = 0;
+					int n = 0;
 					for (int k = -1; k <= 1; k++)
 					{
-						int num3 = i + k;
-						if (num3 < 0 || num3 >= h)
+						int yy = i + k;
+						if (yy < 0 || yy >= h)
 						{
 							continue;
 						}
 						for (int l = -1; l <= 1; l++)
 						{
-							int num4 = j + l;
-							if (num4 >= 0 && num4 < w)
+							int xx = j + l;
+							if (xx >= 0 && xx < w)
 							{
-								num2++;
-								if (state[num3 * w + num4] == 255)
+								n++;
+								if (state[yy * w + xx] == Window)
 								{
-									num += 255;
+									sum += Window;
 								}
 							}
 						}
 					}
-					int num5 = i * w + j;
+					int idx = i * w + j;
 					// Mean over the 3x3 neighbourhood clipped at the edges, e.g. 4 window pixels
 					// of 9 give 113.
-					byte b = (byte)(num / num2);
+					byte v = (byte)(sum / n);
 					// A rejected pixel stays at least 64 so it still reads as rejected after
 					// blurring.
-					array[num5] = ((state[num5] == 64 && b < 64) ? (byte)64 : b);
+					result[idx] = state[idx] == Rejected && v < Rejected ? Rejected : v;
 				}
 			}
-			return array;
+			return result;
 		}
 	}
 
