@@ -39,19 +39,19 @@ namespace RealWindows {
                     return null;
                 // The renderer name is part of the key, so two renderers sharing a colour map
                 // still get separate masks.
-                var nk = p.probeKey + "|" + r.name + "|" + Id(g.albedo) + "|named";
-                MaskData no2;
-                if (!cache.TryGetValue(nk, out no2)) {
-                    no2 = new MaskData { key = nk, named = true };
-                    cache[nk] = no2;
+                var namedKey = p.probeKey + "|" + r.name + "|" + Id(g.albedo) + "|named";
+                MaskData namedMask;
+                if (!cache.TryGetValue(namedKey, out namedMask)) {
+                    namedMask = new MaskData { key = namedKey, named = true };
+                    cache[namedKey] = namedMask;
                 }
-                return no2;
+                return namedMask;
             }
 
             // A material that carries explicit glass is worth baking as it
             // is; one without it is read from the openings instead.
-            bool informative = !g.informative;
-            if (informative) {
+            bool fromOpenings = !g.informative;
+            if (fromOpenings) {
                 // Nothing but a colour map: without one there is nothing
                 // to read.
                 if (g.albedo == null || RWSettings.materialMode == 0)
@@ -60,13 +60,13 @@ namespace RealWindows {
             // Materials sharing probe, glass texture, lightmap and colour map share one mask, so
             // one bake serves all of them.
             var key = p.probeKey + "|" + Id(g.tex) + "|" + Id(g.light) + "|" + Id(g.albedo)
-                      + (informative ? "|open" : "");
-            MaskData no;
-            if (!cache.TryGetValue(key, out no)) {
-                no = new MaskData { key = key, fromOpenings = informative };
-                cache[key] = no;
+                      + (fromOpenings ? "|open" : "");
+            MaskData mask;
+            if (!cache.TryGetValue(key, out mask)) {
+                mask = new MaskData { key = key, fromOpenings = fromOpenings };
+                cache[key] = mask;
             }
-            return no;
+            return mask;
         }
 
         public static string WhyNoMask(Renderer r, GlassInfo g) {
@@ -225,11 +225,11 @@ namespace RealWindows {
             var albedo = new byte[count * 3];
             int tol = RWSettings.colourTolerance;
             if (first.albedo != null) {
-                var op = BlitRead(first.albedo, w, h);
+                var colour = BlitRead(first.albedo, w, h);
                 for (int i = 0; i < count; i++) {
-                    albedo[i * 3] = op[i].r;
-                    albedo[i * 3 + 1] = op[i].g;
-                    albedo[i * 3 + 2] = op[i].b;
+                    albedo[i * 3] = colour[i].r;
+                    albedo[i * 3 + 1] = colour[i].g;
+                    albedo[i * 3 + 2] = colour[i].b;
                 }
             } else {
                 // A tolerance of -1 tells the solver there is no colour to compare against; the

@@ -18,7 +18,7 @@ namespace RealWindows
         public bool wantActive;
         private double lapMark;
         private int phaseFrames;
-        private readonly double[] phaseSum = new double[7];
+        private readonly double[] phaseSum = new double[PhaseNames.Length];
         public double listsSum;
         public int listsFrames;
 
@@ -37,7 +37,7 @@ namespace RealWindows
         private readonly List<MeshRenderer> covers = new List<MeshRenderer>();
         private readonly MaterialPropertyBlock coverBlock = new MaterialPropertyBlock();
         private readonly List<PartPortal> holeParts = new List<PartPortal>();
-        private readonly float[] holeIds = new float[128];
+        private readonly float[] holeIds = new float[MaxIds];
         private bool coversActive;
         private readonly List<Renderer> reordered = new List<Renderer>();
         private readonly List<int> reorderedWas = new List<int>();
@@ -63,7 +63,7 @@ namespace RealWindows
         private RenderTexture interiorTex, interiorDepthTex;
         private readonly List<Renderer> masksHidden = new List<Renderer>();
         private readonly List<Renderer> staticHidden = new List<Renderer>();
-        private readonly float[] idGroup = new float[128];
+        private readonly float[] idGroup = new float[MaxIds];
 
         private const int LayerKerbals = 16, LayerInternal = 20;
         private int rtW, rtH;
@@ -90,7 +90,7 @@ namespace RealWindows
         private bool insideAttached;
         public const int MaxIds = 128;
 
-        // @note Saved once: overwriting it read the pass's own mode back as the original.
+        // Saved once: overwriting it read the pass's own mode back as the original.
         private DepthTextureMode originalDepthMode;
         private bool depthModeTouched;
         private bool cameraSwitched;
@@ -119,7 +119,7 @@ namespace RealWindows
         public int lastInteriorCount;
         public int probesBakedTotal;
         public float diagAt = -1f;
-        public readonly int[] redrawWhy = new int[7];
+        public readonly int[] redrawWhy = new int[(int)Redraw.Count];
         public enum Redraw { Start, Request, Refresh, Set, Area, Projection, View, Count }
         private enum ColourPass { All, Static, Kerbals }
         private float buffersLogAt = -1f;
@@ -205,7 +205,7 @@ namespace RealWindows
             cbInside.DrawProcedural(Matrix4x4.identity, matComposite, 1, MeshTopology.Triangles, 6);
             buffersLogAt = Time.unscaledTime + 15f;
 
-            // @note Configurable after release: Enum.Parse throws for a misspelling, and the inside view is optional, so an unknown value falls back rather than breaking the pipeline.
+            // Configurable after release: Enum.Parse throws for a misspelling, and the inside view is optional, so an unknown value falls back rather than breaking the pipeline.
             try { insideEvent = (CameraEvent)Enum.Parse(typeof(CameraEvent), RWSettings.insideCompositeEvent, true); }
             catch (Exception) { insideEvent = CameraEvent.AfterForwardAlpha; }
             try { compositeEvent = (CameraEvent)Enum.Parse(typeof(CameraEvent), RWSettings.compositeEvent, true); }
@@ -338,15 +338,15 @@ namespace RealWindows
         private void OnPreCullAny(Camera cam)
         {
             if (rendering)
-                return; // @note Our own internal capture.
+                return; // Our own internal capture.
             if (main == null || cam != main)
             {
                 if (main == null && FlightCamera.fetch != null)
                     main = FlightCamera.fetch.mainCamera;
                 if (cam != main)
-                    return; // @note Track/map/IVA: nothing to geometrise, nothing drawn.
+                    return; // Track/map/IVA: nothing to geometrise, nothing drawn.
             }
-            DisableCovers(); // @note The behind capture below must not show the cut-outs.
+            DisableCovers(); // The behind capture below must not show the cut-outs.
             rendering = true;
             timer.Reset();
             timer.Start();
@@ -386,7 +386,7 @@ namespace RealWindows
             if (!renderedThisFrame)
             {
                 if (matComposite != null)
-                    matComposite.SetVector(PID_DrawRect, Vector4.zero); // @note Picture becomes a no-op.
+                    matComposite.SetVector(PID_DrawRect, Vector4.zero); // Picture becomes a no-op.
                 if (matFix != null)
                     matFix.SetVector(PID_DrawRect, Vector4.zero);
                 // A frame without passes invalidates the cache, so the next drawn frame starts
@@ -412,8 +412,8 @@ namespace RealWindows
         {
             // The render scale applies to the hull targets. For example, 1920 × 0.75 = 1440 pixels
             // wide, never fewer than 16 per side.
-            int w = Mathf.Max(LayerKerbals, Mathf.RoundToInt(main.pixelWidth * RWSettings.renderScale));
-            int h = Mathf.Max(LayerKerbals, Mathf.RoundToInt(main.pixelHeight * RWSettings.renderScale));
+            int w = Mathf.Max(16, Mathf.RoundToInt(main.pixelWidth * RWSettings.renderScale));
+            int h = Mathf.Max(16, Mathf.RoundToInt(main.pixelHeight * RWSettings.renderScale));
             EnsureRTs(w, h, main.allowHDR);
 
             Matrix4x4 view = main.worldToCameraMatrix;
@@ -435,7 +435,7 @@ namespace RealWindows
             insideId = insidePart != null ? insidePart.frameId : 0;
             Lap(PhSetup);
 
-            // @note Slack the crop so no texel in the screen is left at clear colour.
+            // Slack the crop so no texel in the screen is left at clear colour.
             float slack = 2f * Mathf.Max(1f, RWSettings.feather) + 2f;
             // The union of the windows is widened by the slack on every side and clamped to the
             // viewport. With feather 1 the slack is 4 pixels, about 0.002 of a 1920-wide view.
@@ -490,18 +490,18 @@ namespace RealWindows
             cbPasses.SetGlobalFloat(PID_Behind, 0);
             // Pixel rectangle on the render target, floored at the minimum and ceiled at the
             // maximum, so partly covered texels stay inside the scissor.
-            Rect area0 = new Rect(
+            Rect pixelArea = new Rect(
                 Mathf.Floor(area.xMin * rtW), Mathf.Floor(area.yMin * rtH),
                 0f, 0f);
-            area0.xMax = Mathf.Ceil(area.xMax * rtW);
-            area0.yMax = Mathf.Ceil(area.yMax * rtH);
+            pixelArea.xMax = Mathf.Ceil(area.xMax * rtW);
+            pixelArea.yMax = Mathf.Ceil(area.yMax * rtH);
             // Scissoring applies only when the rectangle is smaller than the target, and never in
             // debug mode, which shows the whole screen.
             bool scissor = RWSettings.scissorPasses
                 && RWSettings.debugMode == 0
-                && (area0.width < rtW || area0.height < rtH);
+                && (pixelArea.width < rtW || pixelArea.height < rtH);
             if (scissor)
-                cbPasses.EnableScissorRect(area0);
+                cbPasses.EnableScissorRect(pixelArea);
             DrawHulls(cropPlanes);
             if (scissor)
                 cbPasses.DisableScissorRect();
@@ -520,7 +520,7 @@ namespace RealWindows
                 // behind it.
                 cbPasses.SetGlobalFloat(PID_BehindEps, 0.05f);
                 if (scissor)
-                    cbPasses.EnableScissorRect(area0);
+                    cbPasses.EnableScissorRect(pixelArea);
                 DrawHulls(cropPlanes);
                 if (scissor)
                     cbPasses.DisableScissorRect();
@@ -530,7 +530,7 @@ namespace RealWindows
             cbPasses.SetRenderTarget(frontRT);
             cbPasses.ClearRenderTarget(true, true, Color.clear);
             if (scissor)
-                cbPasses.EnableScissorRect(area0);
+                cbPasses.EnableScissorRect(pixelArea);
             for (int gi = 0; gi < groups.Count; gi++)
             {
                 PortalGroup grp = groups[gi];
@@ -617,7 +617,7 @@ namespace RealWindows
             holeParts.Sort((a, b) => a.distance.CompareTo(b.distance));
             if (holeParts.Count > RWSettings.seeThroughHoleParts)
                 holeParts.RemoveRange(RWSettings.seeThroughHoleParts, holeParts.Count - RWSettings.seeThroughHoleParts);
-            holeParts.Reverse(); // @note Far first: nearer quads overdraw them.
+            holeParts.Reverse(); // Far first: nearer quads overdraw them.
             for (int i = 0; i < holeParts.Count; i++)
                 holeIds[holeParts[i].frameId] = 1f;
         }
@@ -633,7 +633,7 @@ namespace RealWindows
                     new Vector3(0f, 0f, 0f), new Vector3(1f, 0f, 0f),
                     new Vector3(0f, 1f, 0f), new Vector3(1f, 1f, 0f) };
                 coverMesh.triangles = new[] { 0, 2, 1, 1, 2, 3 };
-                // @note Re-anchored to the camera every frame: the culler must never throw a corner out of the near plane.
+                // Re-anchored to the camera every frame: the culler must never throw a corner out of the near plane.
                 coverMesh.bounds = new Bounds(Vector3.zero, Vector3.one * 1e6f);
             }
             Vector3 camPos = main.transform.position;
@@ -749,7 +749,7 @@ namespace RealWindows
         private void OnPostRenderAny(Camera cam)
         {
             if (cam == main)
-                DisableCovers(); // @note The quad never leaks into any camera rendering after the main scene.
+                DisableCovers(); // The quad never leaks into any camera rendering after the main scene.
         }
 
         private void SetCompositeParams(Material mat, Light sun, bool sceneDepth)
@@ -764,7 +764,7 @@ namespace RealWindows
             mat.SetFloat("_RW_Dirt", RWSettings.glassDirt);
             mat.SetTexture("_RW_FrontTex", frontRT);
             // idRT is bound when there is no behind target, so the slot is never empty.
-            mat.SetTexture("_RW_BehindTex", behindRT != null ? (Texture)behindRT : idRT);
+            mat.SetTexture("_RW_BehindTex", behindRT != null ? behindRT : idRT);
             mat.SetFloat("_RW_SeeThrough", behindDrawn ? 1f : 0f);
             mat.SetFloat("_RW_HullEps", RWSettings.hullEpsilon);
             mat.SetFloat("_RW_SceneEps", RWSettings.sceneDepthEpsilon);
@@ -798,9 +798,9 @@ namespace RealWindows
             mat.SetFloat("_RW_SeeNeighbours", RWSettings.seeIntoNeighbours ? 1f : 0f);
             mat.SetFloatArray("_RW_HoleIds", holeIds);
             // Interior depth exists only with caching on and all three cache targets created.
-            bool ok = RWSettings.interiorRefresh >= 0f
+            bool hasDepth = RWSettings.interiorRefresh >= 0f
                 && staticColorRT != null && staticDepthRT != null && dynDepthRT != null;
-            mat.SetFloat("_RW_HasInteriorDepth", ok ? 1f : 0f);
+            mat.SetFloat("_RW_HasInteriorDepth", hasDepth ? 1f : 0f);
         }
 
         private static readonly int PID_PartId = Shader.PropertyToID("_RW_PartId");
@@ -829,7 +829,7 @@ namespace RealWindows
                     // Only parts whose probe was baked before this frame, which keeps mask and
                     // probe bakes in different frames.
                     if (p.baked && p.bakedFrame < Time.frameCount && HullMasks.BakeNext(pp, p, matHull))
-                        return; // @note One per frame: the rest land on the next.
+                        return; // One per frame: the rest land on the next.
                 }
             }
         }
@@ -942,7 +942,7 @@ namespace RealWindows
                     (i & 2) == 0 ? -e.y : e.y, (i & 4) == 0 ? -e.z : e.z);
                 Vector3 v = main.WorldToViewportPoint(corner);
                 if (v.z <= main.nearClipPlane)
-                    return true; // @note Behind or straddling the plane: collapse would lose a vertex. Stay safe.
+                    return true; // Behind or straddling the plane: collapse would lose a vertex. Stay safe.
                 minX = Mathf.Min(minX, v.x); minY = Mathf.Min(minY, v.y);
                 maxX = Mathf.Max(maxX, v.x); maxY = Mathf.Max(maxY, v.y);
             }
@@ -979,7 +979,7 @@ namespace RealWindows
             // The box shrinks by 0.1 on each axis, so a camera grazing the shell wall does not
             // count as inside.
             b.Expand(-0.1f);
-            return b.Contains(v); // @note Inside the volume, not merely inside its view cone.
+            return b.Contains(v); // Inside the volume, not merely inside its view cone.
         }
 
         private void BuildGroups()
@@ -1196,7 +1196,7 @@ namespace RealWindows
                     intCam.SetTargetBuffers(staticColorRT.colorBuffer, staticDepthRT.depthBuffer);
                     intCam.cullingMask = 1 << LayerInternal | 1 << LayerKerbals;
                     break;
-                default: // @note Kerbals only.
+                default: // Kerbals only.
                     intCam.SetTargetBuffers(colorRT.colorBuffer, dynDepthRT.depthBuffer);
                     intCam.cullingMask = 1 << LayerKerbals;
                     break;
@@ -1216,7 +1216,7 @@ namespace RealWindows
                     if (draw && p.Moving)
                     {
                         if (pass == ColourPass.Static)
-                            draw = false; // @note Kept out of the cache, so it cannot smear along.
+                            draw = false; // Kept out of the cache, so it cannot smear along.
                         else
                             anyMoving = true;
                     }
@@ -1234,7 +1234,7 @@ namespace RealWindows
                         {
                             PartPortal p = allInteriors[i];
                             if (p.Moving)
-                                continue; // @note Only parts that really left their place redraw.
+                                continue; // Only parts that really left their place redraw.
                             // Still parts keep only their crew. Their cabin is already in the
                             // copied cache, and redrawing it would cost time for no change.
                             if (p.frameId > 0 && p.group == g || context.Contains(p))
@@ -1363,7 +1363,7 @@ namespace RealWindows
         private void LogDrawState(int g, PortalGroup grp)
         {
             if (g == groups.Count - 1)
-                diagAt = -1f; // @note One report, not one per group.
+                diagAt = -1f; // One report, not one per group.
             RWLog.Info("draw state, group {0}: camera path {1} (actual {2}), mask 0x{3:X}, rect {4}, near {5:F3} far {6:F0}, shadows {7} dist {8:F1}",
                 g, intCam.renderingPath, intCam.actualRenderingPath, intCam.cullingMask, intCam.rect,
                 intCam.nearClipPlane, intCam.farClipPlane, QualitySettings.shadows, QualitySettings.shadowDistance);
@@ -1386,7 +1386,7 @@ namespace RealWindows
             if (pass == ColourPass.Static)
             {
                 if (crew)
-                    HideAll(q.kerbalRenderers); // @note Kept out of the cache; the kerbal pass draws them.
+                    HideAll(q.kerbalRenderers); // Kept out of the cache; the kerbal pass draws them.
             }
             else if (pass == ColourPass.Kerbals && !crew && !q.Moving)
                 HideAll(q.kerbalRenderers);
@@ -1417,7 +1417,7 @@ namespace RealWindows
         {
             // Any subscriber forces the pass every frame.
             if (RealWindowsApi.HasSubscribers)
-                return true; // @note A run painted into the cached picture would never repaint.
+                return true; // A run painted into the cached picture would never repaint.
             for (int g = 0; g < groups.Count; g++)
             {
                 List<PartPortal> members = groups[g].members;
@@ -1447,7 +1447,7 @@ namespace RealWindows
         {
             if (mat == null)
                 return;
-            mat.SetTexture("_RW_InteriorTex", interiorTex != null ? (Texture)interiorTex : colorRT);
+            mat.SetTexture("_RW_InteriorTex", interiorTex != null ? interiorTex : colorRT);
             if (interiorDepthTex != null)
                 mat.SetTexture("_RW_InteriorDepth", interiorDepthTex);
         }
@@ -1480,7 +1480,7 @@ namespace RealWindows
             if (groups.Count != staticPos.Count || ViewHash() != staticHash)
                 return true;
             why = Redraw.Area;
-            // @note Half a texel of slack, so float noise in the projection cannot cost a redraw.
+            // Half a texel of slack, so float noise in the projection cannot cost a redraw.
             float tx = 0.5f / Mathf.Max(1, rtW), ty = 0.5f / Mathf.Max(1, rtH);
             // Redraws only when the needed window rectangle leaves the wider rectangle that was
             // cached. Shrinking never forces a redraw.
@@ -1488,7 +1488,7 @@ namespace RealWindows
                 || windowRect.xMax > staticRect.xMax + tx || windowRect.yMax > staticRect.yMax + ty)
                 return true;
             why = Redraw.Projection;
-            Matrix4x4 pj = main.nonJitteredProjectionMatrix; // @note projectionMatrix moves with the TAA jitter every frame.
+            Matrix4x4 pj = main.nonJitteredProjectionMatrix; // projectionMatrix moves with the TAA jitter every frame.
             for (int i = 0; i < 16; i++)
             {
                 if (Mathf.Abs(pj[i] - staticProj[i]) > 1e-5f)
@@ -1518,7 +1518,7 @@ namespace RealWindows
             return false;
         }
 
-        // @note Reprojects sample points of each member through both views and returns how far apart they ended up on screen, in pixels.
+        // Reprojects sample points of each member through both views and returns how far apart they ended up on screen, in pixels.
         private float ViewShiftPixels(int g, Vector3 pos, Quaternion rot, Matrix4x4 proj)
         {
             List<PartPortal> members = groups[g].members;
@@ -1562,7 +1562,7 @@ namespace RealWindows
                     if (!infrontA && !infrontB)
                         continue;
                     if (infrontA != infrontB)
-                        return float.MaxValue; // @note Crossed the plane: every pixel scale is wrong for it.
+                        return float.MaxValue; // Crossed the plane: every pixel scale is wrong for it.
                     // NDC spans 2 units across the screen, so multiplying by half the pixel width
                     // gives pixels. For example, an NDC shift of 0.01 on a 1920-wide view is 0.01
                     // × 960 = 9.6 pixels.
@@ -1586,7 +1586,7 @@ namespace RealWindows
             Part host = groups[g].members.Count > 0 ? groups[g].members[0].part : null;
             if (host == null)
             {
-                // @note No host to be relative to: fall back to world space measured in the current coordinates.
+                // No host to be relative to: fall back to world space measured in the current coordinates.
                 pos = groups[g].map.Apply(camT.position);
                 rot = groups[g].map.Apply(camT.rotation);
                 return;
@@ -1636,7 +1636,7 @@ namespace RealWindows
             cameraSwitched = true;
         }
 
-        // @note Catches another mod re-targeting the camera, ejecting our buffers or turning the depth texture off.
+        // Catches another mod re-targeting the camera, ejecting our buffers or turning the depth texture off.
         private void CheckCamera()
         {
             bool switched = cameraSwitched;
@@ -1674,7 +1674,7 @@ namespace RealWindows
                 DetachLate();
             }
             if (switched || bufferGone)
-                staticAt = -1f; // @note New target: what it showed is no longer the same picture.
+                staticAt = -1f; // New target: what it showed is no longer the same picture.
         }
 
         private static bool HasBuffer(Camera cam, CameraEvent evt, CommandBuffer cb)
@@ -2066,7 +2066,7 @@ namespace RealWindows
             }
         }
 
-        // @note Screen bounds against the window rectangles: a hull that never touches a window cannot cut anything out there.
+        // Screen bounds against the window rectangles: a hull that never touches a window cannot cut anything out there.
         private bool HullOverlapsWindows(PartPortal p, Matrix4x4 vp)
         {
             Bounds b = default;
@@ -2089,7 +2089,7 @@ namespace RealWindows
                 Vector4 clip = vp * new Vector4(c.x + ((i & 1) == 0 ? -e.x : e.x),
                     c.y + ((i & 2) == 0 ? -e.y : e.y), c.z + ((i & 4) == 0 ? -e.z : e.z), 1f);
                 if (clip.w <= 1e-4f)
-                    return true; // @note Straddling or behind the camera: collapse would lose a vertex.
+                    return true; // Straddling or behind the camera: collapse would lose a vertex.
                 // NDC to 0–1 viewport, matching the window rectangles from PadRect.
                 float x = clip.x / clip.w * 0.5f + 0.5f, y = clip.y / clip.w * 0.5f + 0.5f;
                 minX = Mathf.Min(minX, x); minY = Mathf.Min(minY, y);
@@ -2111,7 +2111,7 @@ namespace RealWindows
             {
                 PartPortal p = occluders[i];
                 // A destroyed part is skipped as well.
-                if (p.part == null || !p.hullInView) // @note Off every window: nobody draws through it and nobody needs cutting there.
+                if (p.part == null || !p.hullInView) // Off every window: nobody draws through it and nobody needs cutting there.
                     continue;
                 cbPasses.SetGlobalFloat(PID_PartId, p.frameId);
                 // Confidence counts only for drawn parts.
@@ -2150,7 +2150,7 @@ namespace RealWindows
             }
         }
 
-        // @note Baked into our own mesh once per frame however many passes use it.
+        // Baked into our own mesh once per frame however many passes use it.
         private bool BakedKerbal(Renderer r, out Mesh mesh, out Matrix4x4 matrix)
         {
             mesh = null;
@@ -2162,7 +2162,7 @@ namespace RealWindows
             Vector3 s = t.lossyScale;
             // Scale within 0.001 of one passes.
             if (Mathf.Abs(s.x - 1f) > 1e-3f || Mathf.Abs(s.y - 1f) > 1e-3f || Mathf.Abs(s.z - 1f) > 1e-3f)
-                return false; // @note The baked matrix carries no scale: a scaled kerbal falls back to its renderer.
+                return false; // The baked matrix carries no scale: a scaled kerbal falls back to its renderer.
             int frame = Time.frameCount;
             if (!bakedMeshes.TryGetValue(r, out mesh) || mesh == null)
             {
@@ -2185,7 +2185,7 @@ namespace RealWindows
             return mesh.vertexCount > 0;
         }
 
-        // @note Kerbals come and go across scene changes; a mesh baked for a kerbal that has left would otherwise live to the end of the game.
+        // Kerbals come and go across scene changes; a mesh baked for a kerbal that has left would otherwise live to the end of the game.
         private void PruneBaked(int frame)
         {
             bakedPruneFrame = frame;
@@ -2254,8 +2254,8 @@ namespace RealWindows
             // The interior scale is clamped to 0.1–1. For example, 1920 × 0.5 = 960 pixels wide,
             // never fewer than 16.
             float interiorScale = Mathf.Clamp(RWSettings.interiorScale, 0.1f, 1f);
-            int interiorW = Mathf.Max(LayerKerbals, Mathf.RoundToInt(w * interiorScale));
-            int interiorH = Mathf.Max(LayerKerbals, Mathf.RoundToInt(h * interiorScale));
+            int interiorW = Mathf.Max(16, Mathf.RoundToInt(w * interiorScale));
+            int interiorH = Mathf.Max(16, Mathf.RoundToInt(h * interiorScale));
             // Targets are rebuilt only on a size or HDR change, a lost id target, or a changed
             // interior size.
             if (idRT != null && rtW == w && rtH == h && rtHDR == hdr && idRT.IsCreated()
