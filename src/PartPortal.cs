@@ -350,7 +350,7 @@ namespace RealWindows
             Renderer[] rs = m.GetComponentsInChildren<Renderer>(true);
             Dictionary<InternalProp, bool> instrumentCache = new Dictionary<InternalProp, bool>();
             bool haveBounds = false;
-            Bounds local = new Bounds();
+            Bounds world = new Bounds();
             for (int i = 0; i < rs.Length; i++)
             {
                 Renderer r = rs[i];
@@ -409,8 +409,8 @@ namespace RealWindows
                 {
                     // The first bounds replace the default instead of encapsulating it. A default
                     // box at the origin would otherwise drag the origin in.
-                    if (!haveBounds) { local = b; haveBounds = true; }
-                    else local.Encapsulate(b);
+                    if (!haveBounds) { world = b; haveBounds = true; }
+                    else world.Encapsulate(b);
                 }
             }
             if (shellProbe == null) shellProbe = probeFallback;
@@ -418,18 +418,18 @@ namespace RealWindows
             {
                 // The radius is half the diagonal of the world AABB. Extents of (1, 2, 2) give a
                 // radius of 3 m.
-                shellCenterLocal = m.transform.InverseTransformPoint(local.center);
-                shellRadius = local.extents.magnitude;
+                shellCenterLocal = m.transform.InverseTransformPoint(world.center);
+                shellRadius = world.extents.magnitude;
                 // All 8 corners of the world AABB, each transformed into
                 // model-local space.
-                Vector3 lc = local.center, le = local.extents;
+                Vector3 wc = world.center, we = world.extents;
                 // Each bit of i picks a corner's sign on one axis: i = 5 gives (+x, -y, +z). With
                 // a rotated model, the resulting local box can be larger than the shell itself.
                 shellLocalBounds = new Bounds(shellCenterLocal, Vector3.zero);
                 for (int i = 0; i < 8; i++)
-                    shellLocalBounds.Encapsulate(m.transform.InverseTransformPoint(lc + new Vector3(
-                        (i & 1) == 0 ? -le.x : le.x, (i & 2) == 0 ? -le.y : le.y,
-                        (i & 4) == 0 ? -le.z : le.z)));
+                    shellLocalBounds.Encapsulate(m.transform.InverseTransformPoint(wc + new Vector3(
+                        (i & 1) == 0 ? -we.x : we.x, (i & 2) == 0 ? -we.y : we.y,
+                        (i & 4) == 0 ? -we.z : we.z)));
                 haveShellBounds = true;
             }
             else
@@ -509,9 +509,9 @@ namespace RealWindows
             for (int i = 0; i < interiorShell.Count; i++)
                 if (interiorShell[i].r != null) seen.Add(interiorShell[i].r);
             int alive = 0, enabled = 0, forcedOff = 0, drawn = 0, propsDrawn = 0, layers = 0;
-            var missActive = new System.Text.StringBuilder();
-            var missForced = new System.Text.StringBuilder();
-            int missA = 0, missF = 0;
+            var notDrawnExamples = new System.Text.StringBuilder();
+            var drawnExamples = new System.Text.StringBuilder();
+            int notDrawnShown = 0, drawnShown = 0;
             foreach (Renderer r in seen)
             {
                 bool a = r.gameObject.activeInHierarchy, e = r.enabled, f = r.forceRenderingOff;
@@ -522,8 +522,8 @@ namespace RealWindows
                 layers |= 1 << r.gameObject.layer;
                 // Collect up to two renderers that will draw and up to four that will not as
                 // examples.
-                if (a && e && !f) { drawn++; if (missF++ < 2) missForced.Append(" " + Describe(r)); }
-                else if (missA++ < 4) missActive.Append(" " + Describe(r));
+                if (a && e && !f) { drawn++; if (drawnShown++ < 2) drawnExamples.Append(" " + Describe(r)); }
+                else if (notDrawnShown++ < 4) notDrawnExamples.Append(" " + Describe(r));
             }
             for (int i = 0; i < propRenderers.Count; i++)
             {
@@ -535,7 +535,7 @@ namespace RealWindows
                 part.name, StockHidden, shellProbe != null ? Describe(shellProbe) : "none",
                 seen.Count, alive, enabled, forcedOff, drawn, layers,
                 propRenderers.Count, propsDrawn, glassRenderers.Count, depthMaskRenderers.Count,
-                Moving, propsOn, crewOn, missForced.ToString(), missActive.ToString());
+                Moving, propsOn, crewOn, drawnExamples.ToString(), notDrawnExamples.ToString());
         }
 
         private static string Describe(Renderer r)

@@ -287,7 +287,7 @@ namespace RealWindows
             // the shell still reaches its far wall. For example, a radius of 1 m gives a far plane
             // of 2.5 m.
             Matrix4x4 proj = Matrix4x4.Perspective(90f, 1f, 0.01f, d.radius * 2f + 0.5f);
-            bool hideWindow = p.StockHidden;
+            bool stockHidden = p.StockHidden;
 
             for (int v = 0; v < viewPoints.Count; v++)
             {
@@ -304,28 +304,28 @@ namespace RealWindows
                     Vector3 up = rot * Up[face];
                     Vector3 fwd = rot * Fwd[face];
 
-                    Matrix4x4 v2 = Matrix4x4.identity;
-                    v2.SetRow(0, new Vector4(right.x, right.y, right.z, -Vector3.Dot(right, from)));
-                    v2.SetRow(1, new Vector4(up.x, up.y, up.z, -Vector3.Dot(up, from)));
+                    Matrix4x4 view = Matrix4x4.identity;
+                    view.SetRow(0, new Vector4(right.x, right.y, right.z, -Vector3.Dot(right, from)));
+                    view.SetRow(1, new Vector4(up.x, up.y, up.z, -Vector3.Dot(up, from)));
                     // Unity view space looks down negative Z, so the face's forward axis is
                     // negated here and its translation term flips sign to match.
-                    v2.SetRow(2, new Vector4(-fwd.x, -fwd.y, -fwd.z, Vector3.Dot(fwd, from)));
-                    v2.SetRow(3, new Vector4(0, 0, 0, 1));
+                    view.SetRow(2, new Vector4(-fwd.x, -fwd.y, -fwd.z, Vector3.Dot(fwd, from)));
+                    view.SetRow(3, new Vector4(0, 0, 0, 1));
 
                     cb.SetRenderTarget(new RenderTargetIdentifier(d.tex, 0,
                         CubemapFace.Unknown, v * 6 + face));
                     // Only colour is cleared, because the texture has no depth buffer.
                     cb.ClearRenderTarget(false, true, Color.clear);
-                    cb.SetViewProjectionMatrices(v2, proj);
+                    cb.SetViewProjectionMatrices(view, proj);
 
                     for (int i = 0; i < p.interiorShell.Count; i++)
                     {
                         DrawItem item = p.interiorShell[i];
                         Renderer r = item.r;
                         if (r == null || !r.gameObject.activeInHierarchy) continue;
-                        // When the stock window is hidden, disabled shell renderers are still
+                        // When stock has hidden the interior, disabled shell renderers are still
                         // drawn so the interior stays complete.
-                        if (!hideWindow && !r.enabled) continue;
+                        if (!stockHidden && !r.enabled) continue;
                         cb.DrawRenderer(r, probeMat, item.sub, 0);
                     }
                 }

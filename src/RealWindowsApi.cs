@@ -128,7 +128,7 @@ namespace RealWindows
         bool warned;
         public int framesDrawn;
 
-        public void Show(System.Collections.Generic.HashSet<Renderer> reordered, int minOrder)
+        public void Show(HashSet<Renderer> reordered, int minOrder)
         {
             // Resolve is reached only with the setting on and something reordered, so the
             // reflection lookup waits until it is needed.

@@ -107,7 +107,7 @@ namespace RealWindows
 			foreach (Vessel v in FlightGlobals.VesselsLoaded)
 			{
 				if (v == null || v.parts == null || v.GetCrewCapacity() == 0) continue;
-				int iva = 0, hasMap = 0, ours = 0, rendered = 0, drawn = 0;
+				int iva = 0, withInterior = 0, ours = 0, rendered = 0, usable = 0;
 				for (int j = 0; j < v.parts.Count; j++)
 				{
 					Part p = v.parts[j];
@@ -115,14 +115,14 @@ namespace RealWindows
 					PartPortal pp;
 					if (!portals.TryGetValue(p, out pp) || !pp.hasIva) continue;
 					iva++;
-					if (p.internalModel != null) hasMap++;
+					if (p.internalModel != null) withInterior++;
 					if (pp.createdByUs && p.internalModel != null) ours++;
-					if (pp.InteriorUsable) drawn++;
+					if (pp.InteriorUsable) usable++;
 					if (pp.frameId > 0) rendered++;
 				}
 				if (iva > 0)
 					RWLog.Info("summary {0} after switch: {1}{2}: {3} parts with an IVA, {4} have an interior ({5} built by Real Windows), {6} usable, {7} rendered last frame; {8} interiors skipped overall (no window in view / too small)",
-						when, v.vesselName, v == active ? " (active)" : "", iva, hasMap, ours, drawn, rendered,
+						when, v.vesselName, v == active ? " (active)" : "", iva, withInterior, ours, usable, rendered,
 						pipeline != null ? pipeline.lastCulled : 0);
 			}
 		}
@@ -273,7 +273,7 @@ namespace RealWindows
 			pipeline.allInteriors.Clear();
 			candidates.Clear();
 			Vector3 camPos = cam != null ? cam.transform.position : Vector3.zero;
-			Vessel active0 = FlightGlobals.ActiveVessel;
+			Vessel activeVessel = FlightGlobals.ActiveVessel;
 			int built = 0;
 			// Occluders reach at least as far as interiors, so every interior candidate also has
 			// its exterior scanned as an occluder.
@@ -286,7 +286,7 @@ namespace RealWindows
 				if (v == null || v.parts == null) continue;
 				// Interiors are only offered from the active vessel unless inactive vessels
 				// are included in the settings.
-				bool focus = v == active0 || RWSettings.includeInactiveVessels;
+				bool focus = v == activeVessel || RWSettings.includeInactiveVessels;
 				for (int pi = 0; pi < v.parts.Count; pi++)
 				{
 					Part p = v.parts[pi];
@@ -304,7 +304,7 @@ namespace RealWindows
 						pp.hadInterior = false;
 						if (RWSettings.verboseLogging && Throttle(vanished, p))
 							RWLog.Info("interior of {0} on {1}{2} was destroyed by something else ({3}x so far)",
-								p.partInfo != null ? p.partInfo.name : p.name, v.vesselName, v == active0 ? " (active)" : "", vanished[p]);
+								p.partInfo != null ? p.partInfo.name : p.name, v.vesselName, v == activeVessel ? " (active)" : "", vanished[p]);
 					}
 
 					// Existing interiors are gathered over every loaded vessel; the build
@@ -462,9 +462,9 @@ namespace RealWindows
 				Transform root = read("IVARotationRoot") as Transform;
 				object restObj = read("baseAngles");
 				object rate = read("CurrentSpinRate");
-				object scMapping = read("InternalSpinMapping");
+				object spinMapping = read("InternalSpinMapping");
 				RWLog.Info("  centrifuge {0}: spin {1}, rate {2}, mapping {3}, IVA rotation root '{4}' (parent '{5}')",
-					p.partInfo != null ? p.partInfo.name : p.name, spin != null ? spin.name : "null", rate, scMapping, root != null ? root.name : "null",
+					p.partInfo != null ? p.partInfo.name : p.name, spin != null ? spin.name : "null", rate, spinMapping, root != null ? root.name : "null",
 					root != null && root.parent != null ? root.parent.name : "-");
 				// Without the ring, the root or a quaternion rest pose the rotation comparison is
 				// impossible, so only the header line above is written.
@@ -531,10 +531,10 @@ namespace RealWindows
 					// Two levels down only, so the report stays readable on deep hierarchies.
 					if (ct.parent != spin && ct.parent.parent != spin) continue;
 					Vector3 rel = toInterior * (ct.position - p.transform.position) - centre;
-					Vector3 up0 = toInterior * ct.up;
+					Vector3 childUp = toInterior * ct.up;
 					// Only the angle word of the up vector is kept; its radius and height say
 					// nothing useful for a unit direction.
-					children += string.Format("; {0}: {1} (up {2})", ct.name, show(rel), show(up0).Split(' ')[0]);
+					children += string.Format("; {0}: {1} (up {2})", ct.name, show(rel), show(childUp).Split(' ')[0]);
 				}
 				RWLog.Info("    ring centre in the interior frame ({0:F2}, {1:F2}, {2:F2}); ring children{3}",
 					centre.x, centre.y, centre.z, children);
