@@ -64,18 +64,18 @@ namespace RealWindows
 
 		private static Ring Make(Part p)
 		{
-			PartModule mm = null;
+			PartModule module = null;
 			for (int i = 0; i < p.Modules.Count; i++)
 			{
 				var x = p.Modules[i];
-				if (x != null && x.moduleName == "ModuleDeployableCentrifuge") { mm = x; break; }
+				if (x != null && x.moduleName == "ModuleDeployableCentrifuge") { module = x; break; }
 			}
-			if (mm == null) return null;
-			var t = mm.GetType();
+			if (module == null) return null;
+			var t = module.GetType();
 			var r = new Ring
 			{
 				part = p,
-				module = mm,
+				module = module,
 				spinF = t.GetField("spinTransform", Any),
 				rootF = t.GetField("IVARotationRoot", Any),
 				propF = t.GetField("propDict", Any),
